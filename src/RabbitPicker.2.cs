@@ -7,45 +7,6 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
-internal sealed class WindowTarget
-{
-    public IntPtr Handle;
-    public IntPtr Monitor;
-    public Rectangle Bounds;
-    public Rectangle Visible;
-    public string ProcessImagePath;
-}
-
-internal sealed class PickerConfig
-{
-    public string ImagePath;
-    public int X;
-    public int Y;
-    public int Width;
-    public int Height;
-    public double Dim;
-    public Color Accent;
-    public List<WindowTarget> Windows = new List<WindowTarget>();
-    public bool Hud = true;
-    public bool SmartElements;
-}
-
-internal sealed class PickerTarget
-{
-    public Rectangle Bounds;
-    public string Kind = "Element";
-    public string Name = "";
-    public double Score;
-
-    public string Label
-    {
-        get
-        {
-            return string.IsNullOrWhiteSpace(Name) ? Kind : Kind + " - " + Name;
-        }
-    }
-}
-
 internal sealed class PickerForm : Form
 {
     private readonly PickerConfig cfg;

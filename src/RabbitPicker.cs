@@ -72,7 +72,7 @@ internal sealed class PickerTarget {
   public Rectangle Bounds;
   public string Kind;
   public string Name;
-  public int Score;
+  public double Score;
   public string Label {
     get {
       string label = string.IsNullOrWhiteSpace(Name) ? Kind : Kind + "  " + Name.Trim();
