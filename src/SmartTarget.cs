@@ -54,7 +54,6 @@ internal static class SmartTargetResolver {
           Bounds = Rectangle.FromLTRB((int)bounds.Left, (int)bounds.Top, (int)bounds.Right, (int)bounds.Bottom),
           Kind = current.LocalizedControlType, Name = current.Name });
       if (current.NativeWindowHandle == window) return targets;
-      token.ThrowIfCancellationRequested();
       element = TreeWalker.ControlViewWalker.GetParent(element);
     }
     // The chain never met the window: the point belongs to another window.
