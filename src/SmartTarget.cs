@@ -64,7 +64,7 @@ internal static class SmartTargetResolver {
   private static bool Blacklisted(int processId, string blacklist) {
     if (string.IsNullOrEmpty(blacklist)) return false;
     string image;
-    try { image = Process.GetProcessById(processId).MainModule.FileName; }
+    try { using (Process process = Process.GetProcessById(processId)) image = process.MainModule.FileName; }
     catch (Exception) { return false; }
     foreach (string entry in blacklist.Split('|')) {
       if (string.Equals(entry, image, StringComparison.OrdinalIgnoreCase)
