@@ -526,6 +526,7 @@ internal sealed class PickerForm : Form
         }
         Rectangle oldSelection = Selection;
         selections.Add(rect);
+        Invalidate(SelectionVisualBounds(rect));
         InvalidateSelectionChange(oldSelection, Selection);
     }
 
@@ -568,6 +569,15 @@ internal sealed class PickerForm : Form
         using (Brush dark = new SolidBrush(Color.FromArgb((int)(cfg.Dim * 2.55), 0, 0, 0)))
         {
             e.Graphics.FillRectangle(dark, ClientRectangle);
+        }
+        // Areas already added with Shift stay lit and outlined while more are picked.
+        using (Pen pen = new Pen(cfg.Accent, 2f))
+        {
+            foreach (Rectangle area in selections)
+            {
+                e.Graphics.DrawImage(desktop, area, area, GraphicsUnit.Pixel);
+                e.Graphics.DrawRectangle(pen, area.Left, area.Top, Math.Max(1, area.Width - 1), Math.Max(1, area.Height - 1));
+            }
         }
         Rectangle rect = Selection;
         if (!rect.IsEmpty)

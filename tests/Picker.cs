@@ -7,6 +7,9 @@ using System.Threading;
 // Runs RabbitPicker.exe as a process, on a config and screenshot it writes, and drives it with xdotool
 // on the X display that the test command starts.
 internal static class Picker {
+  // The screen's colour at the last "pixel X Y" step.
+  public static Color Pixel;
+
   public static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RabbitPicker.exe");
 
   public static string Folder() {
@@ -29,6 +32,13 @@ internal static class Picker {
       Thread.Sleep(700);
       foreach (string step in steps) {
         if (step.StartsWith("sleep ")) Thread.Sleep(int.Parse(step.Substring(6)));
+        else if (step.StartsWith("pixel ")) {
+          string[] at = step.Split(' ');
+          using (Bitmap shot = new Bitmap(1, 1)) {
+            using (Graphics graphics = Graphics.FromImage(shot)) graphics.CopyFromScreen(int.Parse(at[1]), int.Parse(at[2]), 0, 0, new Size(1, 1));
+            Pixel = shot.GetPixel(0, 0);
+          }
+        }
         else Command("xdotool", step);
         Thread.Sleep(200);
       }

@@ -36,7 +36,9 @@ public class OverlayTests {
   [Fact]
   public void ShiftAddsAreasUntilTheNextPick() {
     Assert.Equal("MULTI|50|50|250|200|400|50|450|80", Picker.Run(Windows, "0", null, "mousemove 120 110", "keydown shift", "click 1", "keyup shift",
-      "mousemove 420 60", "mousedown 1", "mousemove 450 80", "mousemove 470 90", "mouseup 1").Item2);
+      "mousemove 300 300", "sleep 300", "pixel 70 100", "mousemove 420 60", "mousedown 1", "mousemove 450 80", "mousemove 470 90", "mouseup 1").Item2);
+    // The added window stays outlined in the accent colour after the hover has left it.
+    Assert.Equal(System.Drawing.Color.FromArgb(255, 140, 0).ToArgb(), Picker.Pixel.ToArgb());
   }
 
   [Theory]
