@@ -32,15 +32,15 @@ internal static class RabbitPickerProgram {
     }
     if (args.Length == 5 && (args[0] == "--probe" || args[0] == "--probe64" || args[0] == "--client-probe")) {
       EnablePhysicalPixels();
-      string encodedBlacklist = args[4];
+      string blacklist = args[4];
       if (args[0] == "--probe64") {
         // Only --probe64 carries the blacklist as Base64 UTF-8; bad Base64 gives exit code 2, the
         // same as bad arguments.
-        try { encodedBlacklist = Encoding.UTF8.GetString(Convert.FromBase64String(encodedBlacklist)); }
+        try { blacklist = Encoding.UTF8.GetString(Convert.FromBase64String(blacklist)); }
         catch (Exception) { return 2; }
       }
-      if (args[0] == "--client-probe") return SmartTargetClient.WriteProbe(args[1], args[2], args[3], encodedBlacklist);
-      return SmartTargetResolver.WriteProbe(args[1], args[2], args[3], encodedBlacklist);
+      if (args[0] == "--client-probe") return SmartTargetClient.WriteProbe(args[1], args[2], args[3], blacklist);
+      return SmartTargetResolver.WriteProbe(args[1], args[2], args[3], blacklist);
     }
     if (args.Length != 1 || !File.Exists(args[0])) return 2;
     try {
